@@ -627,11 +627,15 @@ namespace Telvora.Softphone.SIP
             SipClient.CallTrying += (sender) => { LiveCallStatus = LiveCallStatus.TryDialing; };
             SipClient.CallRingback += (sender, ringing) => { LiveCallStatus = (ringing) ? LiveCallStatus.Ringing : LiveCallStatus.Dialing; };
             SipClient.RemotePutOnHold += (sender) => { LiveCallStatus = LiveCallStatus.Hold; };
-            SipClient.RemoteTookOffHold += (sender) => { LiveCallStatus = LiveCallStatus.Hold; };
+            SipClient.RemoteTookOffHold += (sender) => { LiveCallStatus = LiveCallStatus.Connected; };
             SipClient.StatusMessage += (sender, msg) => { StatusMessage?.Invoke(sender, msg); };
             SipClient.DataArrived += (short[] data) =>
             {
                 DataArrived?.Invoke(data);
+            };
+            SipClient.RtpPacketReceived += (byte[] data, int length) =>
+            {
+                RtpArrived?.Invoke(data, length);
             };
         }
 

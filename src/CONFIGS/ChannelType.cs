@@ -1,0 +1,10 @@
+namespace Telvora.Softphone.CONFIGS
+{
+    /// <summary>
+    /// The SIP transport channel.
+    /// </summary>
+    public enum ChannelType
+    {
+        UDP
+    }
+}
