@@ -133,6 +133,7 @@ namespace Telvora.Softphone.Tests
             await phone.Start();
             await Logged("2003 Login True Carol", "2003 Registered True");
             Assert.True(stackLogged);
+            await Task.Delay(1000); // the login loop ends at its next turn; until then it would log in again
             await phone.Stop(logout: true);
             await Logged("2003 Registered False");
             Assert.False((await new HttpClientHelper(Api).GetCurrentExtState("2003", phone.LiveConfig.EpId)).Login);
@@ -190,14 +191,11 @@ namespace Telvora.Softphone.Tests
             await Until(() => received != null);
             Assert.All(received.Zip(samples), pair => Assert.InRange(pair.First - pair.Second, -Math.Abs(pair.Second) / 16 - 8, Math.Abs(pair.Second) / 16 + 8));
 
-            // b's side puts the call on hold and takes it off with re-INVITEs.
-            SIPTransport farSide = b.TransportManager.SipTransport;
+            // The call's INVITE, sent back to a with another SDP, is a re-INVITE in the call.
             foreach ((string direction, LiveCallStatus expected) in new[] { ("sendonly", Hold), ("sendrecv", Connected) })
             {
-                SIPRequest reinvite = new(SIPMethodsEnum.INVITE, invite.Header.Contact[0].ContactURI) { Body = $"c=IN IP4 127.0.0.1\r\nm=audio 9 RTP/AVP 0\r\na={direction}" };
-                reinvite.Header.Vias.Add(new SIPViaHeader(farSide.GetSIPChannels()[0].ListeningEndPoint.ToString(), CallProperties.CreateBranchId()));
-                reinvite.Header.CallId = invite.Header.CallId;
-                await farSide.SendRequestAsync(reinvite);
+                (invite.URI, invite.Body) = (invite.Header.Contact[0].ContactURI, $"c=IN IP4 127.0.0.1\r\nm=audio 9 RTP/AVP 0\r\na={direction}");
+                await b.TransportManager.SipTransport.SendRequestAsync(invite);
                 await Until(() => a.LiveCallStatus == expected);
             }
             b.EndCall();

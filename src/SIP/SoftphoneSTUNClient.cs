@@ -40,13 +40,16 @@ namespace Telvora.Softphone.SIP
                         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                         timeout.CancelAfter(1000);
                         byte[] response = (await udp.ReceiveAsync(timeout.Token)).Buffer;
-                        // A success response to this request: its XOR-MAPPED-ADDRESS, when IPv4, is the
-                        // first attribute.
-                        if (response.Length >= 32 && response[0] == 1 && response[1] == 1 && response.AsSpan(4, 16).SequenceEqual(request.AsSpan(4))
-                            && response[21] == 0x20 && response[25] == 1)
+                        // In a success response to this request, the attributes after the 20-byte header
+                        // are walked to an IPv4 XOR-MAPPED-ADDRESS (type 0x0020, family 1).
+                        for (int i = 20; response[0] == 1 && response[1] == 1 && response.AsSpan(4, 16).SequenceEqual(request.AsSpan(4)) && i + 12 <= response.Length;
+                            i += 4 + ((response[i + 2] << 8 | response[i + 3]) + 3 & ~3))
                         {
-                            PublicIPAddressDetected?.Invoke(new IPAddress(response.Skip(28).Take(4).Select((b, i) => (byte)(b ^ request[4 + i])).ToArray()));
-                            return;
+                            if (response[i] == 0 && response[i + 1] == 0x20 && response[i + 5] == 1)
+                            {
+                                PublicIPAddressDetected?.Invoke(new IPAddress(response.Skip(i + 8).Take(4).Select((b, j) => (byte)(b ^ request[4 + j])).ToArray()));
+                                return;
+                            }
                         }
                     }
                     catch (Exception)

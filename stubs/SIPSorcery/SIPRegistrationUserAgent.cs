@@ -3,7 +3,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
 
 namespace SIPSorcery.SIP.App
 {
@@ -16,7 +15,6 @@ namespace SIPSorcery.SIP.App
         private readonly SIPURI _server = SIPURI.ParseSIPURI(server);
         private readonly string _callId = CallProperties.CreateNewCallId(), _tag = CallProperties.CreateNewTag();
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
-        private readonly ILogger _logger = LogFactory.CreateLogger<SIPRegistrationUserAgent>();
         private int _cseq;
 
         public event Action<SIPURI, SIPResponse> RegistrationSuccessful, RegistrationRemoved;
@@ -29,8 +27,7 @@ namespace SIPSorcery.SIP.App
             while (!_cts.IsCancellationRequested)
             {
                 SIPResponse response = await Register(expiry);
-                string answer = response?.ShortDescription ?? "no answer";
-                _logger.LogDebug("REGISTER {Aor}: {Answer}", AOR, answer);
+                string answer = response?.ReasonPhrase ?? "no answer";
                 if (_cts.IsCancellationRequested)
                 {
                     return;
