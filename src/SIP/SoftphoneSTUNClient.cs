@@ -19,7 +19,7 @@ namespace Telvora.Softphone.SIP
         public event Action<IPAddress> PublicIPAddressDetected;
 
         /// <summary>
-        /// Asks ServerConfig.StunServer (host[:port], 3478 by default) each second, in the
+        /// Asks ServerConfig.StunServer (host[:port], 3478 by default) again and again, in the
         /// background, until it answers or Stop is called.
         /// </summary>
         public void Run()
@@ -52,10 +52,8 @@ namespace Telvora.Softphone.SIP
                             }
                         }
                     }
-                    catch (Exception)
-                    {
-                        await Task.Delay(1000); // the server is not up yet
-                    }
+                    catch (Exception) { } // no answer in time, or the server is not up
+                    await Task.Delay(1000);
                 }
             });
         }

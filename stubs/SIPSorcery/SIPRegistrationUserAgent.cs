@@ -65,7 +65,7 @@ namespace SIPSorcery.SIP.App
                 Contact = { new SIPContactHeader(null, new SIPURI(username, local, "")) },
                 Expires = expires
             };
-            TaskCompletionSource<SIPResponse> answer = new TaskCompletionSource<SIPResponse>();
+            TaskCompletionSource<SIPResponse> answer = new TaskCompletionSource<SIPResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
             Func<SIPEndPoint, SIPEndPoint, SIPResponse, Task> onResponse = (localSIPEndPoint, remoteEndPoint, response) =>
             {
                 if (response.Header.CallId == _callId && response.Header.CSeq == h.CSeq && response.StatusCode >= 200)
