@@ -1,5 +1,5 @@
-// The one short console example: one phone per run. Arguments: extension, password, SIP port.
-// TELVORA_SERVER, TELVORA_API and TELVORA_STUN override this machine's stand-in addresses.
+// One phone per run. Arguments: extension, password, SIP port. TELVORA_SERVER, TELVORA_API and
+// TELVORA_STUN override the stand-ins' addresses on this machine.
 using System;
 using Telvora.Softphone.CONFIGS;
 using Telvora.Softphone.DAL;

@@ -99,14 +99,14 @@ namespace Telvora.Softphone.Tests
         public void LoggerFiltersByLevelAndMapsSerilogLevels()
         {
             Logger logger = new();
-            List<(object, Level, string)> entries = new();
-            logger.LogEntry += (sender, e) => entries.Add((sender, e.Level, e.Message));
+            List<string> entries = new();
+            logger.LogEntry += (sender, e) => entries.Add($"{sender} {e.Level} {e.Message}");
             LogEvent Event(LogEventLevel level, string text) => new(DateTimeOffset.Now, level, null, new MessageTemplateParser().Parse(text), []);
-            logger.Add(this, Level.Debug, "hidden");
-            logger.Add(this, Level.Failure, "shown");
+            logger.Add("me", Level.Debug, "hidden");
+            logger.Add("me", Level.Failure, "shown");
             logger.Emit(Event(LogEventLevel.Warning, "warning"));
             logger.Emit(Event(LogEventLevel.Information, "hidden"));
-            Assert.Equal([(this, Level.Failure, "shown"), ("DLL", Level.Failure, "warning")], entries);
+            Assert.Equal(["me Failure shown", "DLL Failure warning"], entries);
         }
 
         [Fact]
@@ -202,6 +202,14 @@ namespace Telvora.Softphone.Tests
             await Until(() => a.LiveCallStatus == Idle);
             await a.ToggleHold();
             await Logged("2001 404 NotFound");
+
+            // A call the caller ends.
+            await a.DtmfDial("2002");
+            await Until(() => b.LiveCallStatus == Ringing);
+            b.AnswerCall();
+            await Until(() => a.LiveCallStatus == Connected);
+            a.EndCall();
+            await Until(() => b.LiveCallStatus == Idle);
         }
 
         [Fact]

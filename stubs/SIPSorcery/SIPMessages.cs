@@ -115,7 +115,6 @@ namespace SIPSorcery.SIP
                     case "cseq": CSeq = int.Parse(value.Split(' ')[0]); Enum.TryParse(value.Split(' ')[^1], out CSeqMethod); break;
                     case "contact": Contact.Add(UserField.Parse(value, (name, uri, tag) => new SIPContactHeader(name, uri))); break;
                     case "expires": Expires = int.Parse(value); break;
-                    case "content-type": ContentType = value; break;
                     case "content-length": break;
                     default: UnknownHeaders.Add(line); break;
                 }

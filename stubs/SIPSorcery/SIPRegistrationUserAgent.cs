@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 namespace SIPSorcery.SIP.App
 {
     /// <summary>
-    /// Registers until Stop: again at three quarters of the expiry after a success, else after 5 s,
-    /// the time an answer is awaited. The password goes unused: the stand-in answers no challenge.
+    /// Registers again at three quarters of the expiry after a success, else after 5 s, the time an
+    /// answer is awaited. The password goes unused.
     /// </summary>
     public class SIPRegistrationUserAgent(SIPTransport sipTransport, string username, string password, string server, int expiry)
     {

@@ -32,7 +32,7 @@ namespace Telvora.Softphone.TelvoraServer
         public static void Main(string[] args)
         {
             Start(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "telvora.json"));
-            Console.WriteLine("Telvora server stand-in running; Ctrl+C stops it.");
+            Console.WriteLine("Telvora server stand-in running.");
             Thread.Sleep(Timeout.Infinite);
         }
 
