@@ -157,6 +157,10 @@ namespace Telvora.Softphone.SIP
 
         private void SendRtp(int payloadType, byte[] payload, bool marker)
         {
+            if (_rtpRemote == null)
+            {
+                return;
+            }
             byte[] packet = new byte[12 + payload.Length];
             packet[0] = 0x80;
             packet[1] = (byte)(payloadType | (marker ? 0x80 : 0));
@@ -168,7 +172,7 @@ namespace Telvora.Softphone.SIP
             {
                 _rtp?.Send(packet, _rtpRemote);
             }
-            catch (Exception) { } // not answered, or just ended
+            catch (Exception) { } // the call just ended
         }
 
         private async Task ReceiveRtp(UdpClient rtp)
