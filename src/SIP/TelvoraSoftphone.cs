@@ -390,7 +390,11 @@ namespace Telvora.Softphone.SIP
         /// </summary>
         private async Task Dial(string dialed)
         {
-            await SipClient?.Call(dialed);
+            if (SipClient == null)
+            {
+                return;
+            }
+            await SipClient.Call(dialed);
             await Task.Delay(500);
             try
             {
@@ -479,12 +483,11 @@ namespace Telvora.Softphone.SIP
         /// </summary>
         private async Task RefreshExtStatus()
         {
-            if (_flagRefreshStatus)
+            if (System.Threading.Interlocked.Exchange(ref _flagRefreshStatus, true))
             {
                 return;
             }
 
-            _flagRefreshStatus = true;
             LiveExtState extStatus = new LiveExtState();
             try
             {
@@ -543,11 +546,11 @@ namespace Telvora.Softphone.SIP
             {
                 // A failed fetch marks the cached state logged out. The next successful poll then
                 // sees a difference and raises Login.
-                ExtState.Login = false;
                 if (extStatus.Login != ExtState.Login)
                 {
                     Login?.Invoke(extStatus.Login, extStatus.Name);
                 }
+                ExtState.Login = false;
             }
 
             _flagRefreshStatus = false;

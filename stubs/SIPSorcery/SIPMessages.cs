@@ -157,7 +157,7 @@ namespace SIPSorcery.SIP
             return new SIPResponse
             {
                 Status = responseCode,
-                ReasonPhrase = reasonPhrase ?? responseCode.ToString(), // the status name by default
+                ReasonPhrase = reasonPhrase ?? responseCode.ToString(),
                 Header = new SIPHeader { Vias = new List<SIPViaHeader>(h.Vias), From = h.From, To = h.To, CallId = h.CallId, CSeq = h.CSeq, CSeqMethod = h.CSeqMethod }
             };
         }
