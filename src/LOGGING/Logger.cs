@@ -1,4 +1,3 @@
-using System.Timers;
 using Serilog.Core;
 using Serilog.Events;
 
@@ -11,7 +10,7 @@ namespace Telvora.Softphone.LOGGING
         /// <summary>
         /// By default, entries up to Failure pass.
         /// </summary>
-        private Level _level = Telvora.Softphone.LOGGING.Level.Failure;
+        private Level _level = Level.Failure;
 
         public delegate void LogEntryEventHandler(object sender, LogEntryEventArgs e);
         public event LogEntryEventHandler LogEntry;
@@ -62,7 +61,7 @@ namespace Telvora.Softphone.LOGGING
         {            
             if (LogEntry != null)
             {
-                if ((int)level <= (int)_level)
+                if (level <= _level)
                 {
                     LogEntry(sender, new LogEntryEventArgs(level, msg));
                 }

@@ -150,8 +150,7 @@ namespace Telvora.Softphone.SIP
         {
             StatusMessage?.Invoke(this, "Getting free endpoint...");
             // AssureEndpoint returns false only when the server call throws.
-            bool flag = await AssureEndpoint();
-            if (!flag)
+            if (!await AssureEndpoint())
             {
                 throw new Exception("No endpoint available!");
             }
@@ -492,7 +491,7 @@ namespace Telvora.Softphone.SIP
             try
             {
                 extStatus = await HttpClientHelper.GetCurrentExtState(LiveConfig.ExtId, LiveConfig.EpId);
-                Logger.Add((object)this, Telvora.Softphone.LOGGING.Level.Debug, $"GetCurrentExtState: {extStatus.Login}");
+                Logger.Add(this, LOGGING.Level.Debug, $"GetCurrentExtState: {extStatus.Login}");
 
                 if (!extStatus.Login)
                 {
