@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using SIPSorcery.SIP.App;
 using SIPSorcery.SIP;
@@ -113,7 +114,7 @@ namespace Telvora.Softphone.SIP
                                                                     .WriteTo.Sink(Logger)
                                                                     .CreateLogger()));
 
-            // The timer is created disabled (-1, -1), and Start enables it. Exceptions are
+            // The timer is created disabled, and Start enables it. Exceptions are
             // swallowed because this async lambda has no caller to receive them.
             _tmrRefresh = new System.Threading.Timer(async (obj) =>
             {
@@ -122,7 +123,7 @@ namespace Telvora.Softphone.SIP
                     await RefreshExtStatus();
                 }
                 catch { }
-            }, null, -1, -1);
+            }, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         ~TelvoraSoftphone()
@@ -233,7 +234,7 @@ namespace Telvora.Softphone.SIP
         /// </summary>
         public async Task Stop(bool logout = false)
         {
-            _tmrRefresh.Change(-1, -1);
+            _tmrRefresh.Change(Timeout.Infinite, Timeout.Infinite);
             if (_stunClient != null)
             {
                 _stunClient?.Stop();
