@@ -676,11 +676,11 @@ namespace Telvora.Softphone.SIP
             _sipRegistrationClient.Start();
         }
 
-        private async void _sipRegistrationClient_RegistrationTemporaryFailure(SIPURI sIPURI, SIPResponse response, string arg3)
+        private async void _sipRegistrationClient_RegistrationTemporaryFailure(SIPURI uri, SIPResponse response, string error)
         {
             try
             {
-                string msg = "Registration Temporary Failure!, " + response?.ShortDescription + ", arg3:" + arg3;
+                string msg = "Registration Temporary Failure!, " + response?.ShortDescription + ", arg3:" + error;
                 Logger.Add(this, LOGGING.Level.Failure, msg);
                 StatusMessage?.Invoke(this, msg);
             }
@@ -693,7 +693,7 @@ namespace Telvora.Softphone.SIP
         /// reported. For example, a failure followed by a success 1 s later raises no StatusMessage
         /// and does not call OnUnregistered.
         /// </summary>
-        private async void _sipRegistrationClient_RegistrationRemoved(SIPURI sIPURI, SIPResponse response)
+        private async void _sipRegistrationClient_RegistrationRemoved(SIPURI uri, SIPResponse response)
         {
             try
             {                
@@ -717,7 +717,7 @@ namespace Telvora.Softphone.SIP
         /// Same debounce as RegistrationRemoved: a success within _regDelayCheck ms cancels the
         /// report.
         /// </summary>
-        private async void _sipRegistrationClient_RegistrationFailed(SIPURI sIPURI, SIPResponse response, string arg3)
+        private async void _sipRegistrationClient_RegistrationFailed(SIPURI uri, SIPResponse response, string error)
         {
             try
             {
@@ -728,7 +728,7 @@ namespace Telvora.Softphone.SIP
                     return;
                 }
 
-                string msg = "Registration Failed!, " + response?.ShortDescription + ", arg3:" + arg3;
+                string msg = "Registration Failed!, " + response?.ShortDescription + ", arg3:" + error;
                 Logger.Add(this, LOGGING.Level.Error, msg);
                 StatusMessage?.Invoke(this, msg);
 
@@ -756,7 +756,7 @@ namespace Telvora.Softphone.SIP
         /// waiting. The state is refreshed before Registered is raised, so handlers see a current
         /// ExtState. The try/catch keeps exceptions from escaping this async void handler.
         /// </summary>
-        private async void _sipRegistrationClient_RegistrationSuccessful(SIPURI sIPURI, SIPResponse response)
+        private async void _sipRegistrationClient_RegistrationSuccessful(SIPURI uri, SIPResponse response)
         {
             try
             {
