@@ -483,7 +483,7 @@ namespace Telvora.Softphone.SIP
         /// </summary>
         private async Task RefreshExtStatus()
         {
-            if (System.Threading.Interlocked.Exchange(ref _flagRefreshStatus, true))
+            if (Interlocked.Exchange(ref _flagRefreshStatus, true))
             {
                 return;
             }
